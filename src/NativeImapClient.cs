@@ -1028,7 +1028,7 @@ namespace ClearpostNative
         /// <summary>
         /// The first matching word wins, so a folder named "Sent Archive" shows as "Sent".
         /// </summary>
-        private static string FolderDisplayName(string folder)
+        internal static string FolderDisplayName(string folder)
         {
             string f = (folder ?? "").Trim().ToLowerInvariant();
             if (f == "inbox") return "Inbox";

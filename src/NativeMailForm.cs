@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
@@ -702,6 +703,8 @@ namespace ClearpostNative {
             paneComposeButton.Click += delegate { OpenComposeWindow(null); };
             sendReceiveNativeButton.Click += delegate { RunNativeSendReceive(); };
             advancedSearchButton.Click += delegate { searchInput.Focus(); };
+            searchHelper.SelectedIndexChanged += delegate { AddSearchTerm(); };
+            sortSelect.SelectedIndexChanged += delegate { LoadMessagesForSelection(); };
             calendarView.SelectedIndexChanged += delegate { RenderCalendar(); };
             calendarList.DoubleClick += delegate { EditSelectedCalendarEvent(); };
             calendarAdd.Click += delegate { AddCalendarEvent(null); };
@@ -1484,6 +1487,7 @@ namespace ClearpostNative {
             List<NativeMessage> rows = selectedFolder != null ? store.LoadMessages(selectedFolder.AccountId, VisibleFolderName(selectedFolder), search)
                 : selectedAccount != null ? store.LoadMessages(selectedAccount.Id, null, search)
                 : new List<NativeMessage>();
+            SortMessages(rows);
             messages.DataSource = rows;
             // Pruning runs after the rebind, so ticks are kept only for messages still in the new
             // list. The grid's row selection is then rebuilt from those ticks.
@@ -1492,6 +1496,34 @@ namespace ClearpostNative {
             resultSummary.Text = rows.Count + " message" + (rows.Count == 1 ? "" : "s");
             status.Text = rows.Count + " message" + (rows.Count == 1 ? "" : "s") + " loaded" + (search.Length == 0 ? "." : " for search: " + search);
             RenderSelectedMessage();
+        }
+
+        /// <summary>
+        /// Puts the chosen "Search by..." entry's term at the end of the search box.
+        /// </summary>
+        void AddSearchTerm() {
+            if (searchHelper.SelectedIndex <= 0) return;
+            string date = DateTime.Today.ToString("yyyy-MM-dd");
+            string[] terms = { "", "from:", "to:", "subject:", "body:", "has:attachment", "is:unread", "is:flagged", "after:" + date, "before:" + date };
+            searchInput.Text = (searchInput.Text.Trim() + " " + terms[searchHelper.SelectedIndex]).Trim();
+            searchHelper.SelectedIndex = 0;
+            searchInput.Focus();
+            searchInput.SelectionStart = searchInput.TextLength;
+        }
+
+        /// <summary>
+        /// The store lists newest first; the other orders are stable sorts of that list.
+        /// </summary>
+        void SortMessages(List<NativeMessage> rows) {
+            string order = Convert.ToString(sortSelect.SelectedItem);
+            List<NativeMessage> sorted = new List<NativeMessage>(rows);
+            if (order == "Oldest first") sorted.Reverse();
+            else if (order == "Sender A-Z") sorted = sorted.OrderBy(item => item.Sender ?? "", StringComparer.CurrentCultureIgnoreCase).ToList();
+            else if (order == "Subject A-Z") sorted = sorted.OrderBy(item => item.Subject ?? "", StringComparer.CurrentCultureIgnoreCase).ToList();
+            else if (order == "Unread first") sorted = sorted.OrderBy(item => item.IsRead).ToList();
+            else if (order == "Flagged first") sorted = sorted.OrderBy(item => !item.IsFlagged).ToList();
+            rows.Clear();
+            rows.AddRange(sorted);
         }
 
         void RenderSelectedMessage() {
