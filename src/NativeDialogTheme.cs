@@ -73,6 +73,10 @@ namespace ClearpostNative {
             grid.AlternatingRowsDefaultCellStyle.BackColor = Soft;
             // This only affects rows added after this call.
             grid.RowTemplate.Height = 32;
+            // Mono's grid keeps reading cell values from the list its BindingSource held when it
+            // was bound, so it is bound again whenever the dialog hands that source a new list.
+            BindingSource source = grid.DataSource as BindingSource;
+            if (source != null) source.DataSourceChanged += delegate { grid.DataSource = null; grid.DataSource = source; };
         }
     }
 }

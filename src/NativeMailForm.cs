@@ -615,7 +615,9 @@ namespace ClearpostNative {
             googleCalendarSetup.Height = 34;
             calendarPane.Controls.Add(googleCalendarSetup);
             calendarActions.Dock = DockStyle.Top;
-            calendarActions.Height = 44;
+            // Two rows: the five buttons wrap in the 330 px pane, and a one-row height hid
+            // Delete and Share.
+            calendarActions.Height = 80;
             calendarActions.FlowDirection = FlowDirection.LeftToRight;
             calendarActions.WrapContents = true;
             StyleOutlineButton(calendarAdd, "Add");
@@ -651,6 +653,9 @@ namespace ClearpostNative {
             calendarList.ForeColor = LegacyInk;
             calendarList.Font = new Font("Arial", 9F);
             calendarPane.Controls.Add(calendarList);
+            // Docking lays out the front control last, so the filling list gets the room the
+            // docked bars leave instead of lying under them.
+            calendarList.BringToFront();
             calendarAgenda.Dock = DockStyle.Bottom;
             calendarAgenda.Height = 42;
             calendarAgenda.Padding = new Padding(2, 6, 2, 0);

@@ -611,7 +611,8 @@ namespace ClearpostNative
             {
                 NativeContactSummary contact;
                 if (!contacts.TryGetValue(email, out contact)) contacts[email] = contact = new NativeContactSummary { Email = email, Name = "" };
-                if (string.IsNullOrWhiteSpace(contact.Name) && !string.IsNullOrWhiteSpace(name)) contact.Name = name.Trim().Trim('"');
+                name = (name ?? "").Trim().Trim('"');
+                if (string.IsNullOrWhiteSpace(contact.Name) && !string.Equals(name, email, StringComparison.OrdinalIgnoreCase)) contact.Name = name;
                 contact.Messages++;
                 if (sent) contact.Sent++;
                 else contact.Received++;
@@ -751,7 +752,7 @@ namespace ClearpostNative
                     bool smtp = !string.IsNullOrWhiteSpace(account.SmtpHost) && account.SmtpPort > 0;
                     bool credential = WindowsCredentialStore.HasPassword(account.Id);
                     int folderCount = Convert.ToInt32(Scalar(db, "SELECT COUNT(*) FROM folders WHERE account_id = @p0", account.Id));
-                    List<string> last = Query(db, "SELECT created_at, operation, status, detail FROM sync_history WHERE account_id = @p0 ORDER BY id DESC LIMIT 1",
+                    List<string> last = Query(db, "SELECT created_at, operation, status, detail FROM sync_history WHERE account_id = @p0 AND operation LIKE 'sync %' ORDER BY id DESC LIMIT 1",
                         r => FromUnix(r.GetInt64(0)).ToString("yyyy-MM-dd HH:mm") + " " + r.GetString(1) + ": " + r.GetString(2) + " (" + r.GetString(3) + ")", account.Id);
                     report.AppendLine();
                     report.AppendLine("Account: " + account.DisplayName);

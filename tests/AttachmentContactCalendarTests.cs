@@ -47,7 +47,7 @@ namespace ClearpostNative.Tests
             {
                 NativeAccount alice = temp.AddAccount("alice@example.test", "Alice Example");
                 temp.Sql("INSERT INTO messages (id, account_id, folder, sender, sender_email, message_date, extracts) VALUES "
-                    + "('r1', $a, 'Inbox', 'Bob Example', 'bob@example.test', 100, 'To: alice@example.test'),"
+                    + "('r1', $a, 'Inbox', 'bob@example.test', 'bob@example.test', 400, 'To: alice@example.test'),"
                     + "('r2', $a, 'Archive', 'Bob Example', 'bob@example.test', 300, 'To: alice@example.test'),"
                     + "('s1', $a, 'Sent', 'Alice Example', 'alice@example.test', 200, 'To: \"Bob Example\" <bob@example.test>\nCC: carol@example.test')",
                     ("$a", alice.Id));
@@ -55,7 +55,7 @@ namespace ClearpostNative.Tests
                 var contacts = temp.Store.LoadContactSummaries("");
                 var bob = contacts.Single(item => item.Email == "bob@example.test");
                 Assert.Equal(("Bob Example", 3, 1, 2), (bob.Name, bob.Messages, bob.Sent, bob.Received));
-                Assert.Equal(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(300).ToLocalTime().ToString("yyyy-MM-dd HH:mm"), bob.LastSeen);
+                Assert.Equal(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(400).ToLocalTime().ToString("yyyy-MM-dd HH:mm"), bob.LastSeen);
                 Assert.Equal("\"Bob Example\" <bob@example.test>", bob.DisplayName);
                 Assert.Equal(new[] { "bob@example.test", "carol@example.test" }, contacts.Select(item => item.Email));
                 Assert.Equal(new[] { "carol@example.test" }, temp.Store.LoadContactSummaries("CAROL").Select(item => item.Email));
