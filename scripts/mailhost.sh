@@ -13,7 +13,8 @@ ETC=/etc/clearpost-mailhost
 MAIL=/var/lib/clearpost-mailhost/mail
 CONF=$ETC/dovecot.conf
 
-start_imap() { doveadm -c "$CONF" stop >/dev/null 2>&1 || true; dovecot -c "$CONF"; }
+# Debian's own Dovecot instance, if its package started one, would hold port 993: only this one runs.
+start_imap() { doveadm stop >/dev/null 2>&1 || true; doveadm -c "$CONF" stop >/dev/null 2>&1 || true; dovecot -c "$CONF"; }
 start_smtp() { if postfix status >/dev/null 2>&1; then postfix reload >/dev/null 2>&1; else postfix start >/dev/null 2>&1; fi; }
 
 case "${1:-}" in
