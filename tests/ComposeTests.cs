@@ -22,7 +22,7 @@ namespace ClearpostNative.Tests
                 NativeAccount alice = temp.AddAccount("alice@example.test", "Alice Example", MailHost.AlicePassword);
                 NativeAccount bob = temp.AddAccount("bob@example.test", "Bob Example", MailHost.BobPassword);
                 temp.Store.SaveSignature(alice.Id, "Alice, Finance");
-                string subject = MailboxTests.Unique("Quarterly notes");
+                string subject = MailboxTests.Unique("Quarterly notes für Q3");
                 byte[] pdf = Encoding.ASCII.GetBytes("%PDF-1.4 tiny test document");
                 NativeComposeDraft draft = new NativeComposeDraft { AccountId = alice.Id, To = "Bob Example <bob@example.test>", Cc = "alice@example.test", Bcc = "bob+hidden@example.test", Subject = subject, Body = "Numbers inside." };
                 draft.Attachments.Add(new NativeOutgoingAttachment { FileName = "notes.pdf", ContentType = "application/pdf", Data = pdf });
