@@ -273,7 +273,7 @@ namespace ClearpostNative
         /// </summary>
         public string DisplayName
         {
-            get { return string.IsNullOrWhiteSpace(Name) || string.Equals(Name, Email, StringComparison.OrdinalIgnoreCase) ? Email : "\"" + Name.Replace("\"", "") + "\" <" + Email + ">"; }
+            get { return NativeSmtpClient.DisplayAddress(Name, Email); }
         }
     }
 

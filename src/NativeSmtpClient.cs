@@ -178,6 +178,15 @@ namespace ClearpostNative
             return value.Contains("@") ? value : "";
         }
 
+        /// <summary>
+        /// The text a person reads and Compose takes: the address alone, or "Name" &lt;address&gt;.
+        /// </summary>
+        public static string DisplayAddress(string name, string address)
+        {
+            if (string.IsNullOrWhiteSpace(address)) return name ?? "";
+            return string.IsNullOrWhiteSpace(name) || string.Equals(name, address, StringComparison.OrdinalIgnoreCase) ? address : "\"" + name.Replace("\"", "") + "\" <" + address + ">";
+        }
+
         public static List<string> Entries(string list)
         {
             List<string> entries = new List<string>();

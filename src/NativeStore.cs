@@ -135,8 +135,7 @@ namespace ClearpostNative
                 {
                     string name = NativeImapClient.FolderDisplayName(raw);
                     string role = Array.IndexOf(new[] { "Inbox", "Sent", "Drafts", "Trash", "Junk", "Archive" }, name) >= 0 ? name.ToLowerInvariant() : "";
-                    Execute(db, "INSERT OR REPLACE INTO folders (account_id, raw_path, name, role, synced_at) VALUES (@p0, @p1, @p2, @p3, "
-                        + "COALESCE((SELECT synced_at FROM folders WHERE account_id = @p0 AND raw_path = @p1), 0))", account.Id, raw, name, role);
+                    Execute(db, "INSERT OR REPLACE INTO folders (account_id, raw_path, name, role) VALUES (@p0, @p1, @p2, @p3)", account.Id, raw, name, role);
                 }
                 transaction.Commit();
             }
@@ -255,7 +254,8 @@ namespace ClearpostNative
             {
                 string password = WindowsCredentialStore.GetPassword(account.Id);
                 if (password == null) continue;
-                if (LoadFolders(account.Id).Count == 0)
+                List<NativeFolder> accountFolders = LoadFolders(account.Id);
+                if (accountFolders.Count == 0)
                 {
                     NativeImapResult discovered = DiscoverFolders(account);
                     if (!discovered.Ok)
@@ -265,11 +265,12 @@ namespace ClearpostNative
                         AddHistory(account.Id, "discover folders", "error", discovered.Error);
                         continue;
                     }
+                    accountFolders = LoadFolders(account.Id);
                 }
                 using (SqliteConnection db = Open())
                 {
                     HashSet<string> held = new HashSet<string>(Query(db, "SELECT message_id FROM actions WHERE account_id = @p0", r => r.GetString(0), account.Id));
-                    foreach (NativeFolder folder in LoadFolders(account.Id))
+                    foreach (NativeFolder folder in accountFolders)
                     {
                         bool backfilled = Convert.ToInt64(Scalar(db, "SELECT synced_at FROM folders WHERE account_id = @p0 AND raw_path = @p1", account.Id, folder.RawPath)) > 0;
                         NativeHeaderSyncResult sync = NativeImapClient.SyncHeaders(account, password, folder.RawPath, backfilled ? 25 : 0);
@@ -466,11 +467,11 @@ namespace ClearpostNative
             StoredMessage original = LoadStoredMessage(messageId);
             string own = original.Account == null ? "" : original.Account.Email;
             NativeComposeDraft draft = new NativeComposeDraft { AccountId = original.AccountId, Subject = Prefixed("Re: ", original.Subject, "re:") };
-            draft.To = Mailbox(original.Sender, original.SenderEmail);
+            draft.To = NativeSmtpClient.DisplayAddress(original.Sender, original.SenderEmail);
             if (replyAll)
             {
                 List<string> others = new List<string>();
-                foreach (string entry in NativeSmtpClient.Entries(ExtractValue(original.Extracts, "To") + "," + ExtractValue(original.Extracts, "CC")))
+                foreach (string entry in Recipients(original.Extracts))
                 {
                     string address = NativeSmtpClient.AddressOf(entry);
                     if (address.Length == 0 || string.Equals(address, own, StringComparison.OrdinalIgnoreCase) || string.Equals(address, original.SenderEmail, StringComparison.OrdinalIgnoreCase)) continue;
@@ -480,7 +481,7 @@ namespace ClearpostNative
             }
             StringBuilder body = new StringBuilder();
             body.AppendLine().AppendLine();
-            body.AppendLine("On " + original.DateText + ", " + Mailbox(original.Sender, original.SenderEmail) + " wrote:");
+            body.AppendLine("On " + original.DateText + ", " + NativeSmtpClient.DisplayAddress(original.Sender, original.SenderEmail) + " wrote:");
             body.AppendLine("> Subject: " + original.Subject);
             body.AppendLine(">");
             foreach (string line in original.Body.Replace("\r\n", "\n").Split('\n')) body.AppendLine("> " + line);
@@ -494,7 +495,7 @@ namespace ClearpostNative
             StringBuilder body = new StringBuilder();
             body.AppendLine().AppendLine();
             body.AppendLine("---------- Forwarded message ----------");
-            body.AppendLine("From: " + Mailbox(original.Sender, original.SenderEmail));
+            body.AppendLine("From: " + NativeSmtpClient.DisplayAddress(original.Sender, original.SenderEmail));
             body.AppendLine("Date: " + original.DateText);
             body.AppendLine("Subject: " + original.Subject);
             foreach (string extract in original.Extracts) body.AppendLine(extract);
@@ -606,17 +607,16 @@ namespace ClearpostNative
         public List<NativeContactSummary> LoadContactSummaries(string search)
         {
             Dictionary<string, NativeContactSummary> contacts = new Dictionary<string, NativeContactSummary>(StringComparer.OrdinalIgnoreCase);
-            Dictionary<string, long> lastSeen = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
             Action<string, string, long, bool> count = (name, email, date, sent) =>
             {
                 NativeContactSummary contact;
-                if (!contacts.TryGetValue(email, out contact)) contacts[email] = contact = new NativeContactSummary { Email = email, Name = "" };
+                // Rows come newest first, so the first row of an address is its last seen.
+                if (!contacts.TryGetValue(email, out contact)) contacts[email] = contact = new NativeContactSummary { Email = email, Name = "", LastSeen = date > 0 ? FromUnix(date).ToString("yyyy-MM-dd HH:mm") : "" };
                 name = (name ?? "").Trim().Trim('"');
                 if (string.IsNullOrWhiteSpace(contact.Name) && !string.Equals(name, email, StringComparison.OrdinalIgnoreCase)) contact.Name = name;
                 contact.Messages++;
                 if (sent) contact.Sent++;
                 else contact.Received++;
-                if (!lastSeen.ContainsKey(email) || date > lastSeen[email]) lastSeen[email] = date;
             };
             using (SqliteConnection db = Open())
             {
@@ -626,8 +626,7 @@ namespace ClearpostNative
                     if (!sent && r.GetString(2).Contains("@")) count(r.GetString(1), r.GetString(2), r.GetInt64(4), false);
                     if (sent)
                     {
-                        List<string> extracts = new List<string>(r.GetString(3).Split('\n'));
-                        foreach (string entry in NativeSmtpClient.Entries(ExtractValue(extracts, "To") + "," + ExtractValue(extracts, "CC")))
+                        foreach (string entry in Recipients(new List<string>(r.GetString(3).Split('\n'))))
                         {
                             string address = NativeSmtpClient.AddressOf(entry);
                             int lt = entry.LastIndexOf('<');
@@ -642,7 +641,6 @@ namespace ClearpostNative
             foreach (NativeContactSummary contact in contacts.Values)
             {
                 if (filter.Length > 0 && contact.Email.IndexOf(filter, StringComparison.OrdinalIgnoreCase) < 0 && (contact.Name ?? "").IndexOf(filter, StringComparison.OrdinalIgnoreCase) < 0) continue;
-                contact.LastSeen = lastSeen[contact.Email] > 0 ? FromUnix(lastSeen[contact.Email]).ToString("yyyy-MM-dd HH:mm") : "";
                 rows.Add(contact);
             }
             rows.Sort((left, right) => right.Messages != left.Messages ? right.Messages.CompareTo(left.Messages) : string.Compare(left.Email, right.Email, StringComparison.OrdinalIgnoreCase));
@@ -836,7 +834,7 @@ namespace ClearpostNative
                     + "VALUES (@p0, @p1, 'Sent', @p2, NULL, @p3, @p4, @p5, @p6, @p7, 1, @p8, @p9, @p10)",
                     "sent-" + item.Id, account.Id, sentPath, string.IsNullOrWhiteSpace(account.Name) ? account.Email : account.Name, account.Email,
                     string.IsNullOrWhiteSpace(item.Subject) ? "(no subject)" : item.Subject, date.ToString("MMM d h:mm tt"), ToUnix(date), body, string.Join("\n", extracts), "[" + string.Join(",", metadata) + "]");
-                Execute(db, IndexMessagesSql + " WHERE id = @p0", "sent-" + item.Id);
+                IndexMessage(db, "sent-" + item.Id);
             }
             NativeSendResult appended = NativeImapClient.AppendMessage(account, password, sentPath, raw, "(\\Seen)");
             AddHistory(account.Id, "append sent", appended.Ok ? "ok" : "error", appended.Ok ? "Copied to " + sentPath + "." : appended.Error);
@@ -929,8 +927,16 @@ namespace ClearpostNative
                 string.Join("\n", message.Extracts), "[" + string.Join(",", message.Attachments ?? new List<string>()) + "]", held);
             DeleteMessages(db, "account_id = @p0 AND folder = @p1 AND (uid IS NULL OR uid = '') AND id <> @p2 AND subject = @p3 AND sender_email = @p4 AND message_date = @p5",
                 message.AccountId, message.FolderDisplay, message.Id, message.Subject ?? "", message.SenderEmail ?? "", message.MessageDate);
-            Execute(db, "DELETE FROM messages_fts WHERE id = @p0", message.Id);
-            Execute(db, IndexMessagesSql + " WHERE id = @p0", message.Id);
+            IndexMessage(db, message.Id);
+        }
+
+        /// <summary>
+        /// Puts one stored message's current text into the search index, replacing what it held.
+        /// </summary>
+        private static void IndexMessage(SqliteConnection db, string id)
+        {
+            Execute(db, "DELETE FROM messages_fts WHERE id = @p0", id);
+            Execute(db, IndexMessagesSql + " WHERE id = @p0", id);
         }
 
         private static void DeleteMessages(SqliteConnection db, string where, params object[] args)
@@ -1021,13 +1027,18 @@ namespace ClearpostNative
             return rows[0];
         }
 
-        private static string ExtractValue(List<string> extracts, string label)
+        /// <summary>
+        /// The To and CC entries of a message's "To: ..." and "CC: ..." extract lines.
+        /// </summary>
+        private static List<string> Recipients(List<string> extracts)
         {
-            foreach (string line in extracts)
+            List<string> values = new List<string>();
+            foreach (string label in new[] { "To:", "CC:" })
             {
-                if (line.StartsWith(label + ":", StringComparison.OrdinalIgnoreCase)) return line.Substring(label.Length + 1).Trim();
+                string line = extracts.Find(item => item.StartsWith(label, StringComparison.OrdinalIgnoreCase));
+                if (line != null) values.Add(line.Substring(label.Length).Trim());
             }
-            return "";
+            return NativeSmtpClient.Entries(string.Join(",", values));
         }
 
         private static string Prefixed(string prefix, string subject, params string[] existing)
@@ -1038,12 +1049,6 @@ namespace ClearpostNative
                 if (value.StartsWith(marker, StringComparison.OrdinalIgnoreCase)) return value;
             }
             return prefix + value;
-        }
-
-        private static string Mailbox(string name, string email)
-        {
-            if (string.IsNullOrWhiteSpace(email)) return name ?? "";
-            return string.IsNullOrWhiteSpace(name) || string.Equals(name, email, StringComparison.OrdinalIgnoreCase) ? email : "\"" + name.Replace("\"", "") + "\" <" + email + ">";
         }
 
         private static string FtsPhrase(string value)
