@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.IO;
-using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
@@ -1493,6 +1492,9 @@ namespace ClearpostNative {
                 : selectedAccount != null ? store.LoadMessages(selectedAccount.Id, null, search)
                 : new List<NativeMessage>();
             SortMessages(rows);
+            // Mono's grid moves to the binding source's old position while the new list is bound,
+            // which throws when that row lies past the new list's end.
+            messages.Position = 0;
             messages.DataSource = rows;
             // Pruning runs after the rebind, so ticks are kept only for messages still in the new
             // list. The grid's row selection is then rebuilt from those ticks.
@@ -1517,18 +1519,24 @@ namespace ClearpostNative {
         }
 
         /// <summary>
-        /// The store lists newest first; the other orders are stable sorts of that list.
+        /// The store lists newest first; the other orders keep that order among equal keys.
         /// </summary>
         void SortMessages(List<NativeMessage> rows) {
             string order = Convert.ToString(sortSelect.SelectedItem);
-            List<NativeMessage> sorted = new List<NativeMessage>(rows);
-            if (order == "Oldest first") sorted.Reverse();
-            else if (order == "Sender A-Z") sorted = sorted.OrderBy(item => item.Sender ?? "", StringComparer.CurrentCultureIgnoreCase).ToList();
-            else if (order == "Subject A-Z") sorted = sorted.OrderBy(item => item.Subject ?? "", StringComparer.CurrentCultureIgnoreCase).ToList();
-            else if (order == "Unread first") sorted = sorted.OrderBy(item => item.IsRead).ToList();
-            else if (order == "Flagged first") sorted = sorted.OrderBy(item => !item.IsFlagged).ToList();
-            rows.Clear();
-            rows.AddRange(sorted);
+            if (order == "Oldest first") {
+                rows.Reverse();
+                return;
+            }
+            Dictionary<NativeMessage, int> position = new Dictionary<NativeMessage, int>();
+            for (int i = 0; i < rows.Count; i++) position[rows[i]] = i;
+            rows.Sort(delegate(NativeMessage left, NativeMessage right) {
+                int result = order == "Sender A-Z" ? string.Compare(left.Sender ?? "", right.Sender ?? "", StringComparison.CurrentCultureIgnoreCase)
+                    : order == "Subject A-Z" ? string.Compare(left.Subject ?? "", right.Subject ?? "", StringComparison.CurrentCultureIgnoreCase)
+                    : order == "Unread first" ? left.IsRead.CompareTo(right.IsRead)
+                    : order == "Flagged first" ? right.IsFlagged.CompareTo(left.IsFlagged)
+                    : 0;
+                return result != 0 ? result : position[left].CompareTo(position[right]);
+            });
         }
 
         void RenderSelectedMessage() {

@@ -46,8 +46,6 @@ namespace ClearpostNative
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ClearpostNative");
         }
 
-        // ---- Accounts ----
-
         public List<NativeAccount> LoadAccounts()
         {
             using (SqliteConnection db = Open())
@@ -141,8 +139,6 @@ namespace ClearpostNative
             }
             return result;
         }
-
-        // ---- Mailbox ----
 
         public List<NativeFolder> LoadFolders(string accountId)
         {
@@ -365,8 +361,6 @@ namespace ClearpostNative
             return result;
         }
 
-        // ---- Settings ----
-
         public bool GetBooleanSetting(string key, bool fallback)
         {
             string value = GetSetting(key).Trim().ToLowerInvariant();
@@ -390,8 +384,6 @@ namespace ClearpostNative
                 return Convert.ToString(Scalar(db, "SELECT value FROM settings WHERE key = @p0", key)) ?? "";
             }
         }
-
-        // ---- Compose ----
 
         /// <summary>
         /// Records an Outbox row and sends it at once: accepted mail leaves the active Outbox and is
@@ -503,8 +495,6 @@ namespace ClearpostNative
             return new NativeComposeDraft { AccountId = original.AccountId, Subject = Prefixed("Fwd: ", original.Subject, "fwd:", "fw:"), Body = body.ToString() };
         }
 
-        // ---- Outbox ----
-
         public List<NativeOutboxItem> LoadOutboxItems()
         {
             using (SqliteConnection db = Open())
@@ -554,8 +544,6 @@ namespace ClearpostNative
             }
         }
 
-        // ---- Calendar ----
-
         public List<NativeCalendarEvent> LoadCalendarEvents()
         {
             using (SqliteConnection db = Open())
@@ -598,8 +586,6 @@ namespace ClearpostNative
                 Execute(db, "DELETE FROM calendar_events WHERE id = @p0", id);
             }
         }
-
-        // ---- Address book ----
 
         /// <summary>
         /// One row per address: senders of received mail and the To/CC recipients of sent mail.
@@ -646,8 +632,6 @@ namespace ClearpostNative
             rows.Sort((left, right) => right.Messages != left.Messages ? right.Messages.CompareTo(left.Messages) : string.Compare(left.Email, right.Email, StringComparison.OrdinalIgnoreCase));
             return rows;
         }
-
-        // ---- Diagnostics ----
 
         public NativeDiagnosticsSnapshot LoadDiagnostics()
         {
@@ -775,8 +759,6 @@ namespace ClearpostNative
             File.WriteAllText(path, BuildReadinessReport(), Encoding.UTF8);
         }
 
-        // ---- Sending ----
-
         private const string OutboxSelect = "SELECT o.id, o.account_id, COALESCE(a.email, ''), o.recipient, o.cc, o.bcc, o.subject, o.body, o.attachments_json, o.status, o.attempts, o.scheduled_at, o.idempotency_key, o.last_error FROM outbox o LEFT JOIN accounts a ON a.id = o.account_id";
 
         private static NativeOutboxItem ReadOutboxItem(SqliteDataReader r)
@@ -877,8 +859,6 @@ namespace ClearpostNative
                 return string.IsNullOrWhiteSpace(path) ? fallback : path;
             }
         }
-
-        // ---- Receiving ----
 
         private static NativeMessage ReadMessage(SqliteDataReader r)
         {
@@ -1055,8 +1035,6 @@ namespace ClearpostNative
         {
             return "\"" + value.Replace("\"", "\"\"") + "\"*";
         }
-
-        // ---- SQLite plumbing ----
 
         private void AddHistory(string accountId, string operation, string status, string detail)
         {
