@@ -119,7 +119,7 @@ namespace ClearpostNative
 
         /// <summary>
         /// Lists the server's folders and saves them with their roles and server paths; folders the
-        /// server no longer reports are dropped.
+        /// server no longer reports are dropped, and those it still reports keep their sync state.
         /// </summary>
         public NativeImapResult DiscoverFolders(NativeAccount account)
         {
@@ -128,12 +128,15 @@ namespace ClearpostNative
             using (SqliteConnection db = Open())
             using (SqliteTransaction transaction = db.BeginTransaction())
             {
-                Execute(db, "DELETE FROM folders WHERE account_id = @p0", account.Id);
+                foreach (string raw in Query(db, "SELECT raw_path FROM folders WHERE account_id = @p0", r => r.GetString(0), account.Id))
+                {
+                    if (!result.Folders.Contains(raw)) Execute(db, "DELETE FROM folders WHERE account_id = @p0 AND raw_path = @p1", account.Id, raw);
+                }
                 foreach (string raw in result.Folders)
                 {
                     string name = NativeImapClient.FolderDisplayName(raw);
                     string role = Array.IndexOf(new[] { "Inbox", "Sent", "Drafts", "Trash", "Junk", "Archive" }, name) >= 0 ? name.ToLowerInvariant() : "";
-                    Execute(db, "INSERT OR REPLACE INTO folders (account_id, raw_path, name, role) VALUES (@p0, @p1, @p2, @p3)", account.Id, raw, name, role);
+                    Execute(db, "INSERT INTO folders (account_id, raw_path, name, role) VALUES (@p0, @p1, @p2, @p3) ON CONFLICT (account_id, raw_path) DO UPDATE SET name = excluded.name, role = excluded.role", account.Id, raw, name, role);
                 }
                 transaction.Commit();
             }
@@ -205,7 +208,8 @@ namespace ClearpostNative
 
         /// <summary>
         /// Moves the local row at once; for a synced message the server move is queued to the
-        /// folder with that name or role.
+        /// folder with that name or role. A move still queued for the message is retargeted
+        /// instead, or dropped when the message goes back to the folder the server holds it in.
         /// </summary>
         public void UpdateMessageFolder(string id, string folder)
         {
@@ -213,7 +217,12 @@ namespace ClearpostNative
             {
                 string accountId = Convert.ToString(Scalar(db, "SELECT account_id FROM messages WHERE id = @p0", id));
                 string target = Convert.ToString(Scalar(db, "SELECT raw_path FROM folders WHERE account_id = @p0 AND (name = @p1 COLLATE NOCASE OR role = lower(@p1)) ORDER BY role = lower(@p1) DESC LIMIT 1", accountId, folder));
-                QueueAction(db, id, new Dictionary<string, object>(), string.IsNullOrWhiteSpace(target) ? folder : target);
+                target = string.IsNullOrWhiteSpace(target) ? folder : target;
+                if (Execute(db, "DELETE FROM actions WHERE message_id = @p0 AND target_path <> '' AND raw_folder = @p1 COLLATE NOCASE", id, target) == 0
+                    && Execute(db, "UPDATE actions SET target_path = @p1 WHERE message_id = @p0 AND target_path <> ''", id, target) == 0)
+                {
+                    QueueAction(db, id, new Dictionary<string, object>(), target);
+                }
                 Execute(db, "UPDATE messages SET folder = @p1 WHERE id = @p0", id, folder);
             }
         }

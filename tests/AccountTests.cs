@@ -25,14 +25,20 @@ namespace ClearpostNative.Tests
         }
 
         [Fact]
-        public void DiscoverFoldersSavesRolesAndServerPaths()
+        public void DiscoverFoldersSavesRolesAndServerPathsAndKeepsSyncState()
         {
             using (TempStore temp = new TempStore())
             {
                 NativeAccount alice = temp.AddAccount("alice@example.test", "Alice Example", MailHost.AlicePassword);
+                temp.Sql("INSERT INTO folders (account_id, raw_path, name, synced_at) VALUES ($a, 'INBOX', 'Inbox', 5), ($a, 'Gone', 'Gone', 5)", ("$a", alice.Id));
                 Assert.True(temp.Store.DiscoverFolders(alice).Ok);
                 var folders = temp.Store.LoadFolders(alice.Id).Select(folder => folder.Name + "/" + folder.Role + "/" + folder.RawPath);
                 Assert.Equal(new[] { "Inbox/inbox/INBOX", "Sent/sent/Sent", "Drafts/drafts/Drafts", "Trash/trash/Trash", "Junk/junk/Junk", "Archive/archive/Archive" }, folders);
+
+                temp.Store.ProcessSendReceive();
+                var synced = temp.Store.LoadDiagnostics().RecentSync;
+                Assert.StartsWith("Newest ", synced.Single(row => row.Operation == "sync Inbox").Detail);
+                Assert.StartsWith("Full backfill", synced.Single(row => row.Operation == "sync Sent").Detail);
             }
         }
 

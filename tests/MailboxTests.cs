@@ -64,6 +64,35 @@ namespace ClearpostNative.Tests
         }
 
         [Fact]
+        public void MessageMovedAgainBeforeSendReceiveEndsOnceWhereItWasLastPut()
+        {
+            using (TempStore temp = new TempStore())
+            {
+                NativeAccount alice = temp.AddAccount("alice@example.test", "Alice Example", MailHost.AlicePassword);
+                string back = Unique("Zebra crossing meeting"), trashed = Unique("Trash me later");
+                MailHost.Deliver("alice@example.test", Raw("bob@example.test", "alice@example.test", back, "Back again."), back);
+                MailHost.Deliver("alice@example.test", Raw("bob@example.test", "alice@example.test", trashed, "Gone."), trashed);
+                temp.Store.ProcessSendReceive();
+                Func<string, NativeMessage> listed = subject => temp.Store.LoadMessages(alice.Id, null, "").Single(item => item.Subject == subject);
+
+                temp.Store.UpdateMessageFolder(listed(back).Id, "Archive");
+                temp.Store.UpdateMessageFolder(listed(back).Id, "Inbox");
+                temp.Store.UpdateMessageFolder(listed(trashed).Id, "Archive");
+                temp.Store.UpdateMessageFolder(listed(trashed).Id, "Trash");
+                NativeQueueProcessResult result = temp.Store.ProcessSendReceive();
+
+                Assert.Equal(0, result.PendingActions);
+                foreach (string mailbox in new[] { "INBOX", "Archive", "Trash" })
+                {
+                    Assert.Equal(mailbox == "INBOX", MailHost.Doveadm("search -u alice@example.test mailbox " + mailbox + " subject \"" + back + "\"").Trim() != "");
+                    Assert.Equal(mailbox == "Trash", MailHost.Doveadm("search -u alice@example.test mailbox " + mailbox + " subject \"" + trashed + "\"").Trim() != "");
+                }
+                Assert.Equal(("Inbox", true), (listed(back).Folder, listed(back).HasImapUid));
+                Assert.Equal(("Trash", true), (listed(trashed).Folder, listed(trashed).HasImapUid));
+            }
+        }
+
+        [Fact]
         public void ServerDownRecordsSyncErrorAndKeepsTheQueuedActionWaiting()
         {
             using (TempStore temp = new TempStore())
