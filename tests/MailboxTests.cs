@@ -56,7 +56,7 @@ namespace ClearpostNative.Tests
                 NativeQueueProcessResult result = temp.Store.ProcessSendReceive();
 
                 Assert.Equal(0, result.PendingActions);
-                Assert.Equal("", MailHost.Doveadm("search -u alice@example.test mailbox INBOX subject \"" + subject + "\"").Trim());
+                Assert.False(MailHost.Holds("alice@example.test", "INBOX", subject));
                 Assert.NotEqual("", MailHost.Doveadm("search -u alice@example.test mailbox Archive SEEN FLAGGED subject \"" + subject + "\"").Trim());
                 NativeMessage archived = temp.Store.LoadMessages(alice.Id, null, "").Single(item => item.Subject == subject);
                 Assert.Equal(("Archive", true, true, true), (archived.Folder, archived.IsRead, archived.IsFlagged, archived.HasImapUid));
@@ -84,8 +84,8 @@ namespace ClearpostNative.Tests
                 Assert.Equal(0, result.PendingActions);
                 foreach (string mailbox in new[] { "INBOX", "Archive", "Trash" })
                 {
-                    Assert.Equal(mailbox == "INBOX", MailHost.Doveadm("search -u alice@example.test mailbox " + mailbox + " subject \"" + back + "\"").Trim() != "");
-                    Assert.Equal(mailbox == "Trash", MailHost.Doveadm("search -u alice@example.test mailbox " + mailbox + " subject \"" + trashed + "\"").Trim() != "");
+                    Assert.Equal(mailbox == "INBOX", MailHost.Holds("alice@example.test", mailbox, back));
+                    Assert.Equal(mailbox == "Trash", MailHost.Holds("alice@example.test", mailbox, trashed));
                 }
                 Assert.Equal(("Inbox", true), (listed(back).Folder, listed(back).HasImapUid));
                 Assert.Equal(("Trash", true), (listed(trashed).Folder, listed(trashed).HasImapUid));

@@ -81,10 +81,18 @@ namespace ClearpostNative.Tests
         {
             for (int i = 0; i < 100; i++)
             {
-                if (Doveadm("search -u " + user + " mailbox " + mailbox + " subject \"" + subject + "\"").Trim().Length > 0) return;
+                if (Holds(user, mailbox, subject)) return;
                 Thread.Sleep(200);
             }
             throw new TimeoutException("No message \"" + subject + "\" reached " + user + " " + mailbox + ".");
+        }
+
+        /// <summary>
+        /// Whether the user's mailbox holds a message whose subject contains the text.
+        /// </summary>
+        public static bool Holds(string user, string mailbox, string subject)
+        {
+            return Doveadm("search -u " + user + " mailbox " + mailbox + " subject \"" + subject + "\"").Trim().Length > 0;
         }
 
         public static string Doveadm(string arguments)
