@@ -16,7 +16,9 @@ bash scripts/mailhost.sh
 
 dotnet restore tests/ClearpostNative.Tests.csproj
 set +e
-dotnet test tests/ClearpostNative.Tests.csproj --no-restore 2>&1 | tee /tmp/clearpost-ci-test.log
+# The window tests need a display: under xvfb-run when none is set.
+run=(); [ -n "${DISPLAY:-}" ] || run=(xvfb-run -a -s "-screen 0 1600x1000x24")
+"${run[@]}" dotnet test tests/ClearpostNative.Tests.csproj --no-restore 2>&1 | tee /tmp/clearpost-ci-test.log
 status=${PIPESTATUS[0]}
 set -e
 summary=$(grep -Eo 'Failed: +[0-9]+, Passed: +[0-9]+' /tmp/clearpost-ci-test.log | tail -1 || true)

@@ -735,7 +735,7 @@ namespace ClearpostNative
         private static string DecodeMessageBytes(byte[] raw)
         {
             if (raw == null || raw.Length == 0) return "";
-            try { return Encoding.UTF8.GetString(raw); } catch { return Encoding.Default.GetString(raw); }
+            try { return new UTF8Encoding(false, true).GetString(raw); } catch { return Encoding.Default.GetString(raw); }
         }
 
         private static string ExtractMimeText(string raw, string contentType)
@@ -836,9 +836,13 @@ namespace ClearpostNative
                 char ch = value[i];
                 if (ch == '=' && i + 2 < value.Length)
                 {
-                    // A soft line break "=" then newline drops only the "=", so the newline byte
-                    // itself is still written on the next pass.
-                    if (value[i + 1] == '\r' || value[i + 1] == '\n') continue;
+                    // A soft line break, "=" then CRLF or LF, is dropped whole, so the wrapped line
+                    // reads as one.
+                    if (value[i + 1] == '\r' || value[i + 1] == '\n')
+                    {
+                        i += value[i + 1] == '\r' && value[i + 2] == '\n' ? 2 : 1;
+                        continue;
+                    }
                     string hex = value.Substring(i + 1, 2);
                     int code;
                     if (int.TryParse(hex, NumberStyles.HexNumber, null, out code))

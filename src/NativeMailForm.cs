@@ -46,6 +46,12 @@ namespace ClearpostNative {
         static readonly Color LegacyAccentDark = Color.FromArgb(36, 87, 126);
         static readonly Color LegacyAccentSoft = Color.FromArgb(237, 245, 251);
         static readonly Color LegacyAmber = Color.FromArgb(168, 103, 14);
+        /// <summary>
+        /// The reader's fonts are made once and shared by every message it shows.
+        /// </summary>
+        static readonly Font ReaderSubjectFont = new Font("Arial", 17F, FontStyle.Bold);
+        static readonly Font ReaderLabelFont = new Font("Arial", 9F, FontStyle.Bold);
+        static readonly Font ReaderTextFont = new Font("Arial", 10F, FontStyle.Regular);
         readonly NativeStore store;
         readonly Panel titleBar;
         readonly Label titleMark;
@@ -1098,28 +1104,28 @@ namespace ClearpostNative {
             // Each AppendText uses the font and colour set just before it, so every label and
             // value keeps its own style.
             reader.Clear();
-            reader.SelectionFont = new Font("Arial", 17F, FontStyle.Bold);
+            reader.SelectionFont = ReaderSubjectFont;
             reader.SelectionColor = LegacyInk;
             reader.AppendText((string.IsNullOrWhiteSpace(message.Subject) ? "Untitled message" : message.Subject) + Environment.NewLine);
-            reader.SelectionFont = new Font("Arial", 9F, FontStyle.Bold);
+            reader.SelectionFont = ReaderLabelFont;
             reader.SelectionColor = LegacyMuted;
             reader.AppendText("From: ");
-            reader.SelectionFont = new Font("Arial", 10F, FontStyle.Regular);
+            reader.SelectionFont = ReaderTextFont;
             reader.SelectionColor = LegacyInk;
             reader.AppendText(message.Sender + (string.IsNullOrWhiteSpace(message.SenderEmail) ? "" : " <" + message.SenderEmail + ">") + Environment.NewLine);
-            reader.SelectionFont = new Font("Arial", 9F, FontStyle.Bold);
+            reader.SelectionFont = ReaderLabelFont;
             reader.SelectionColor = LegacyMuted;
             reader.AppendText("Folder: ");
-            reader.SelectionFont = new Font("Arial", 10F, FontStyle.Regular);
+            reader.SelectionFont = ReaderTextFont;
             reader.SelectionColor = LegacyInk;
             reader.AppendText(message.Folder + "    ");
-            reader.SelectionFont = new Font("Arial", 9F, FontStyle.Bold);
+            reader.SelectionFont = ReaderLabelFont;
             reader.SelectionColor = LegacyMuted;
             reader.AppendText("Received: ");
-            reader.SelectionFont = new Font("Arial", 10F, FontStyle.Regular);
+            reader.SelectionFont = ReaderTextFont;
             reader.SelectionColor = LegacyInk;
             reader.AppendText(message.Received + Environment.NewLine + Environment.NewLine);
-            reader.SelectionFont = new Font("Arial", 10F);
+            reader.SelectionFont = ReaderTextFont;
             reader.SelectionColor = LegacyInk;
             reader.AppendText(message.Body ?? "");
             // Moving the caret back to the start keeps the view at the subject instead of scrolled
@@ -1316,9 +1322,11 @@ namespace ClearpostNative {
                 calendarEvents = store.LoadCalendarEvents();
                 RenderCalendar();
                 // With no accounts, the folder tree and message list keep their previous contents.
+                // The open account and folder stay open while they still exist.
                 if (loadedAccounts.Count > 0)
                 {
-                    PopulateFolders(loadedAccounts[0]);
+                    NativeAccount open = selectedAccount == null ? null : loadedAccounts.Find(delegate(NativeAccount item) { return item.Id == selectedAccount.Id; });
+                    PopulateFolders(open ?? loadedAccounts[0], open == null ? null : selectedFolder);
                 }
                 status.Text = "Native shell loaded from SQLite. Compose, IMAP receive, and queued provider actions use native code.";
             } catch (Exception ex) {
@@ -1328,7 +1336,7 @@ namespace ClearpostNative {
         }
 
         void RenderAccountCards() {
-            accountSwitcher.Controls.Clear();
+            ClearAndDispose(accountSwitcher);
             int cardCount = Math.Max(1, loadedAccounts.Count);
             // In compact mode, cards split the width into two columns with an 8 px gap, or one
             // when there is a single account. Every card is at least 220 px.
@@ -1373,7 +1381,7 @@ namespace ClearpostNative {
             return value.Substring(0, Math.Max(0, max - 3)) + "...";
         }
 
-        void PopulateFolders(NativeAccount account) {
+        void PopulateFolders(NativeAccount account, NativeFolder openFolder = null) {
             if (account == null) return;
             selectedAccount = account;
             folderTree.BeginUpdate();
@@ -1390,15 +1398,32 @@ namespace ClearpostNative {
             folderTree.EndUpdate();
             RenderFolderButtons();
             if (folderTree.Nodes.Count > 0) {
-                // The first folder is made current directly. The tree is not in the layout, so its
-                // selection cannot be relied on to set it.
+                // The first folder, or the one of openFolder's name, is made current directly. The
+                // tree is not in the layout, so its selection cannot be relied on to set it.
                 selectedFolder = folderTree.Nodes[0].Tag as NativeFolder;
+                foreach (TreeNode node in folderTree.Nodes) {
+                    NativeFolder folder = node.Tag as NativeFolder;
+                    if (openFolder != null && folder.AccountId == account.Id && folder.Name == openFolder.Name) selectedFolder = folder;
+                }
                 LoadMessagesForSelection();
             }
         }
 
+        /// <summary>
+        /// Removes and disposes the controls a rebuild replaces, and forgets their recorded font
+        /// sizes.
+        /// </summary>
+        void ClearAndDispose(Control parent) {
+            while (parent.Controls.Count > 0) {
+                Control child = parent.Controls[0];
+                parent.Controls.RemoveAt(0);
+                baseFontSizes.Remove(child);
+                child.Dispose();
+            }
+        }
+
         void RenderFolderButtons() {
-            folderButtonList.Controls.Clear();
+            ClearAndDispose(folderButtonList);
             int columns = compactLayoutActive ? 4 : 1;
             int buttonWidth = Math.Max(90, (folderButtonList.ClientSize.Width - ((columns - 1) * 8)) / columns);
             Label heading = new Label();

@@ -20,8 +20,8 @@ namespace ClearpostNative
 
         public NativeOutboxEditForm(NativeOutboxItem item)
         {
-            // Copies only identity, addressing, content and attachments; status, attempts,
-            // schedule, idempotency key and last error are left at their defaults on the copy.
+            // Copies every field, so a caller that saves Item keeps the row's status, attempts,
+            // schedule, idempotency key and last error.
             Item = new NativeOutboxItem
             {
                 Id = item.Id,
@@ -33,6 +33,11 @@ namespace ClearpostNative
                 Subject = item.Subject,
                 Body = item.Body,
                 AttachmentsJson = item.AttachmentsJson,
+                Status = item.Status,
+                Attempts = item.Attempts,
+                ScheduledAt = item.ScheduledAt,
+                IdempotencyKey = item.IdempotencyKey,
+                LastError = item.LastError,
             };
             Text = "Edit Outbox Send";
             StartPosition = FormStartPosition.CenterParent;

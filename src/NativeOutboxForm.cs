@@ -207,10 +207,18 @@ namespace ClearpostNative
                     MessageBoxIcon.Warning);
                 if (confirm != DialogResult.Yes) return;
             }
-            store.RequeueOutboxItem(item.Id);
-            LoadOutbox();
-            // Set after LoadOutbox so it replaces the row-count text that the reload writes.
-            status.Text = "Outbox row requeued for the next native/backend send pass.";
+            try
+            {
+                store.RequeueOutboxItem(item.Id);
+                LoadOutbox();
+                // Set after LoadOutbox so it replaces the row-count text that the reload writes.
+                status.Text = "Outbox row requeued for the next native/backend send pass.";
+            }
+            catch (Exception error)
+            {
+                status.Text = error.Message;
+                MessageBox.Show(this, error.Message, "Clearpost Native", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
         }
 
         private void EditSelected()
@@ -250,9 +258,17 @@ namespace ClearpostNative
         /// </summary>
         private void RetryFailed()
         {
-            var count = store.RequeueFailedOutboxItems();
-            LoadOutbox();
-            status.Text = count + " failed Outbox row(s) requeued.";
+            try
+            {
+                var count = store.RequeueFailedOutboxItems();
+                LoadOutbox();
+                status.Text = count + " failed Outbox row(s) requeued.";
+            }
+            catch (Exception error)
+            {
+                status.Text = error.Message;
+                MessageBox.Show(this, error.Message, "Clearpost Native", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
         }
 
         private void DeleteFailed()
@@ -265,9 +281,17 @@ namespace ClearpostNative
             // Cancel aborts; Yes deletes failed rows including needs-review ones, while No still
             // deletes, passing false to the store.
             if (confirm == DialogResult.Cancel) return;
-            var count = store.DeleteFailedOutboxItems(confirm == DialogResult.Yes);
-            LoadOutbox();
-            status.Text = count + " Outbox row(s) deleted.";
+            try
+            {
+                var count = store.DeleteFailedOutboxItems(confirm == DialogResult.Yes);
+                LoadOutbox();
+                status.Text = count + " Outbox row(s) deleted.";
+            }
+            catch (Exception error)
+            {
+                status.Text = error.Message;
+                MessageBox.Show(this, error.Message, "Clearpost Native", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
         }
 
         private void DeleteSelected()
@@ -281,9 +305,17 @@ namespace ClearpostNative
                 MessageBoxIcon.Question);
             // Only Yes proceeds; No or closing the box keeps the row.
             if (confirm != DialogResult.Yes) return;
-            store.DeleteOutboxItem(item.Id);
-            LoadOutbox();
-            status.Text = "Outbox row deleted locally.";
+            try
+            {
+                store.DeleteOutboxItem(item.Id);
+                LoadOutbox();
+                status.Text = "Outbox row deleted locally.";
+            }
+            catch (Exception error)
+            {
+                status.Text = error.Message;
+                MessageBox.Show(this, error.Message, "Clearpost Native", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
         }
     }
 }

@@ -525,7 +525,7 @@ namespace ClearpostNative
             using (SqliteConnection db = Open())
             {
                 Execute(db, "UPDATE outbox SET recipient = @p1, cc = @p2, bcc = @p3, subject = @p4, body = @p5, status = 'pending', scheduled_at = @p6, last_error = '' WHERE id = @p0",
-                    item.Id, item.Recipient ?? "", item.Cc ?? "", item.Bcc ?? "", item.Subject ?? "", item.Body ?? "", ToUnix(DateTime.Now));
+                    item.Id, item.Recipient ?? "", item.Cc ?? "", item.Bcc ?? "", item.Subject ?? "", item.Body ?? "", Math.Max(item.ScheduledAt, ToUnix(DateTime.Now)));
             }
         }
 

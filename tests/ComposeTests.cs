@@ -124,9 +124,15 @@ namespace ClearpostNative.Tests
             using (TempStore temp = new TempStore())
             {
                 Assert.False(temp.Store.HasSavedComposeDraft());
-                temp.Store.SaveComposeDraft(new NativeComposeDraft { AccountId = "a", To = "bob@example.test", Body = "A few words" });
+                // Two megabytes of attachment pass the serializer's default length limit as Base64.
+                byte[] data = new byte[2 * 1024 * 1024];
+                new Random(7).NextBytes(data);
+                NativeOutgoingAttachment attachment = new NativeOutgoingAttachment { FileName = "scan.pdf", Data = data };
+                temp.Store.SaveComposeDraft(new NativeComposeDraft { AccountId = "a", To = "bob@example.test", Body = "A few words", Attachments = { attachment } });
                 Assert.True(temp.Store.HasSavedComposeDraft());
-                Assert.Equal("A few words", temp.Store.LoadSavedComposeDraft().Body);
+                NativeComposeDraft saved = temp.Store.LoadSavedComposeDraft();
+                Assert.Equal("A few words", saved.Body);
+                Assert.Equal(data, saved.Attachments.Single().Data);
                 temp.Store.ClearComposeDraft();
                 Assert.False(temp.Store.HasSavedComposeDraft());
             }

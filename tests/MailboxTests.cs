@@ -25,6 +25,9 @@ namespace ClearpostNative.Tests
                 NativeAccount alice = temp.AddAccount("alice@example.test", "Alice Example", MailHost.AlicePassword);
                 string subject = Unique("Welcome");
                 MailHost.Deliver("alice@example.test", Raw("Bob Example <bob@example.test>", "alice@example.test", subject, "The quarterly numbers are attached."), subject);
+                string wrapped = Unique("Wrapped");
+                MailHost.Deliver("alice@example.test", Raw("bob@example.test", "alice@example.test", wrapped + "\nMIME-Version: 1.0\nContent-Type: text/plain; charset=utf-8\nContent-Transfer-Encoding: quoted-printable",
+                    "One long line that the sender wrap=\nped: caf=C3=A9."), wrapped);
 
                 NativeQueueProcessResult result = temp.Store.ProcessSendReceive();
 
@@ -34,6 +37,7 @@ namespace ClearpostNative.Tests
                 Assert.Equal(("Bob Example", "bob@example.test", "Inbox", false), (message.Sender, message.SenderEmail, message.Folder, message.IsRead));
                 Assert.Contains("The quarterly numbers are attached.", message.Body);
                 Assert.Contains("To: alice@example.test", message.Body);
+                Assert.Contains("One long line that the sender wrapped: café.", temp.Store.LoadMessages(alice.Id, "Inbox", "").Single(item => item.Subject == wrapped).Body);
                 Assert.True(message.HasImapUid);
                 Assert.Contains(temp.Store.LoadDiagnostics().RecentSync, row => row.Operation == "sync Inbox" && row.Status == "ok");
             }

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Xunit;
 
@@ -40,6 +41,15 @@ namespace ClearpostNative.Tests
 
                 temp.Store.RequeueOutboxItem("needs-review");
                 Assert.Equal("needs-review=pending,error=pending,sending=sending,pending=pending", Statuses(temp));
+
+                // A row scheduled for tomorrow, edited in the dialog, keeps its schedule and key.
+                long tomorrow = DateTimeOffset.UtcNow.AddDays(1).ToUnixTimeSeconds();
+                temp.Sql("UPDATE outbox SET scheduled_at = $t WHERE id = 'pending'", ("$t", tomorrow));
+                NativeOutboxItem scheduled = new NativeOutboxEditForm(temp.Store.LoadOutboxItems().Single(item => item.Id == "pending")).Item;
+                scheduled.Subject = "Edited later";
+                temp.Store.UpdateOutboxItem(scheduled);
+                NativeOutboxItem kept = temp.Store.LoadOutboxItems().Single(item => item.Id == "pending");
+                Assert.Equal(("Edited later", tomorrow, "pending"), (kept.Subject, kept.ScheduledAt, kept.IdempotencyKey));
             }
             using (TempStore temp = StoreWithEveryStatus())
             {

@@ -22,9 +22,9 @@ namespace ClearpostNative.Tests
             Environment.SetEnvironmentVariable("CLEARPOST_CREDENTIAL_DIR", Path.Combine(Path.GetTempPath(), "clearpost-test-credentials"));
         }
 
-        public TempStore()
+        public TempStore(string fileName = "store.db")
         {
-            Store = new NativeStore(Path.Combine(Folder, "store.db"));
+            Store = new NativeStore(Path.Combine(Folder, fileName));
         }
 
         /// <summary>
