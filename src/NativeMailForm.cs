@@ -1326,7 +1326,7 @@ namespace ClearpostNative {
                 if (loadedAccounts.Count > 0)
                 {
                     NativeAccount open = selectedAccount == null ? null : loadedAccounts.Find(delegate(NativeAccount item) { return item.Id == selectedAccount.Id; });
-                    PopulateFolders(open ?? loadedAccounts[0], open == null ? null : selectedFolder);
+                    PopulateFolders(open ?? loadedAccounts[0], selectedFolder);
                 }
                 status.Text = "Native shell loaded from SQLite. Compose, IMAP receive, and queued provider actions use native code.";
             } catch (Exception ex) {
@@ -1398,12 +1398,13 @@ namespace ClearpostNative {
             folderTree.EndUpdate();
             RenderFolderButtons();
             if (folderTree.Nodes.Count > 0) {
-                // The first folder, or the one of openFolder's name, is made current directly. The
-                // tree is not in the layout, so its selection cannot be relied on to set it.
+                // The first folder, or the one named like openFolder when that is this account's,
+                // is made current directly. The tree is not in the layout, so its selection cannot
+                // be relied on to set it.
                 selectedFolder = folderTree.Nodes[0].Tag as NativeFolder;
                 foreach (TreeNode node in folderTree.Nodes) {
                     NativeFolder folder = node.Tag as NativeFolder;
-                    if (openFolder != null && folder.AccountId == account.Id && folder.Name == openFolder.Name) selectedFolder = folder;
+                    if (openFolder != null && openFolder.AccountId == account.Id && folder.Name == openFolder.Name) selectedFolder = folder;
                 }
                 LoadMessagesForSelection();
             }
