@@ -64,7 +64,7 @@ namespace ClearpostNative {
             AddRow(layout, 2, "CC", cc);
             AddRow(layout, 3, "BCC", bcc);
             AddRow(layout, 4, "Subject", subject);
-            layout.Controls.Add(new Label() { Text = "Message", Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.TopLeft }, 0, 5);
+            layout.Controls.Add(new Label() { Text = "Message", Dock = DockStyle.Fill, TextAlign = ContentAlignment.TopLeft }, 0, 5);
             body.Multiline = true;
             body.ScrollBars = ScrollBars.Vertical;
             body.AcceptsReturn = true;
@@ -72,16 +72,14 @@ namespace ClearpostNative {
             body.Dock = DockStyle.Fill;
             layout.Controls.Add(body, 1, 5);
 
-            layout.Controls.Add(new Label() { Text = "Files", Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleLeft }, 0, 6);
-            // This local shadows the attachments field, so the field is written as
-            // this.attachments further down.
-            TableLayoutPanel attachments = new TableLayoutPanel();
-            attachments.Dock = DockStyle.Fill;
-            attachments.ColumnCount = 2;
-            attachments.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-            attachments.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 130));
+            layout.Controls.Add(new Label() { Text = "Files", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }, 0, 6);
+            TableLayoutPanel attachmentPanel = new TableLayoutPanel();
+            attachmentPanel.Dock = DockStyle.Fill;
+            attachmentPanel.ColumnCount = 2;
+            attachmentPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+            attachmentPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 130));
             attachmentList.Dock = DockStyle.Fill;
-            attachments.Controls.Add(attachmentList, 0, 0);
+            attachmentPanel.Controls.Add(attachmentList, 0, 0);
             FlowLayoutPanel attachmentButtons = new FlowLayoutPanel();
             attachmentButtons.Dock = DockStyle.Fill;
             attachmentButtons.FlowDirection = FlowDirection.TopDown;
@@ -91,8 +89,8 @@ namespace ClearpostNative {
             removeAttachment.Width = 100;
             attachmentButtons.Controls.Add(addAttachment);
             attachmentButtons.Controls.Add(removeAttachment);
-            attachments.Controls.Add(attachmentButtons, 1, 0);
-            layout.Controls.Add(attachments, 1, 6);
+            attachmentPanel.Controls.Add(attachmentButtons, 1, 0);
+            layout.Controls.Add(attachmentPanel, 1, 6);
 
             // These row styles must follow the row indices used above: five 34-pixel field rows,
             // then the body taking the remaining height, then files at 90, status at 34 and
@@ -136,7 +134,7 @@ namespace ClearpostNative {
                 bcc.Text = draft.Bcc;
                 subject.Text = draft.Subject;
                 body.Text = draft.Body;
-                this.attachments.AddRange(draft.Attachments);
+                attachments.AddRange(draft.Attachments);
                 // This also overwrites the status line with the attachment count.
                 RefreshAttachments();
             }
@@ -153,7 +151,7 @@ namespace ClearpostNative {
         }
 
         static void AddRow(TableLayoutPanel layout, int row, string labelText, Control control) {
-            layout.Controls.Add(new Label() { Text = labelText, Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleLeft }, 0, row);
+            layout.Controls.Add(new Label() { Text = labelText, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }, 0, row);
             control.Dock = DockStyle.Fill;
             layout.Controls.Add(control, 1, row);
         }
@@ -191,23 +189,21 @@ namespace ClearpostNative {
                     Body = body.Text,
                     Attachments = new List<NativeOutgoingAttachment>(attachments)
                 };
-                // This local shadows the Send button field, so the button is reached through
-                // this.send below.
-                NativeSendResult send = store.SendNow(message);
-                if (send.Ok) {
+                NativeSendResult result = store.SendNow(message);
+                if (result.Ok) {
                     ResultMessage = "Message sent from native app.";
                     sentOk = true;
                     DialogResult = DialogResult.OK;
                     Close();
                 } else {
-                    ResultMessage = send.Error;
-                    status.Text = send.Error;
-                    this.send.Enabled = true;
+                    ResultMessage = result.Error;
+                    status.Text = result.Error;
+                    send.Enabled = true;
                 }
             } catch (Exception ex) {
                 ResultMessage = ex.Message;
                 status.Text = ex.Message;
-                this.send.Enabled = true;
+                send.Enabled = true;
             }
         }
 
