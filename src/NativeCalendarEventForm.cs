@@ -35,7 +35,7 @@ namespace ClearpostNative
       Size = new Size(760, 700);
       MinimumSize = new Size(660, 600);
       Font = new Font("Arial", 10F);
-      BackColor = Color.FromArgb(243, 246, 251);
+      BackColor = NativeDialogTheme.Bg;
 
       var layout = new TableLayoutPanel();
       layout.Dock = DockStyle.Fill;
@@ -70,13 +70,13 @@ namespace ClearpostNative
       AddRow(layout, 9, "Status", status);
       AddRow(layout, 10, "Reminder", reminder);
       AddRow(layout, 11, "Repeat", recurrence);
-      layout.Controls.Add(new Label { Text = "Description", Dock = DockStyle.Fill, TextAlign = ContentAlignment.TopLeft, ForeColor = Color.FromArgb(96, 112, 134) }, 0, 12);
+      layout.Controls.Add(new Label { Text = "Description", Dock = DockStyle.Fill, TextAlign = ContentAlignment.TopLeft, ForeColor = NativeDialogTheme.Muted }, 0, 12);
       description.Multiline = true;
       description.ScrollBars = ScrollBars.Vertical;
       description.Dock = DockStyle.Fill;
       layout.Controls.Add(description, 1, 12);
       providerNote.Dock = DockStyle.Fill;
-      providerNote.ForeColor = Color.FromArgb(96, 112, 134);
+      providerNote.ForeColor = NativeDialogTheme.Muted;
       providerNote.Text = "Google Calendar and Google Meet creation are provider-pending until OAuth setup is supplied. Manual links and local sharing are available.";
       layout.Controls.Add(providerNote, 1, 13);
 
@@ -146,7 +146,7 @@ namespace ClearpostNative
 
     private static void AddRow(TableLayoutPanel layout, int row, string labelText, Control control)
     {
-      var label = new Label { Text = labelText, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, ForeColor = Color.FromArgb(96, 112, 134) };
+      var label = new Label { Text = labelText, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, ForeColor = NativeDialogTheme.Muted };
       layout.Controls.Add(label, 0, row);
       control.Dock = DockStyle.Fill;
       layout.Controls.Add(control, 1, row);
@@ -158,9 +158,9 @@ namespace ClearpostNative
       button.Width = primary ? 150 : 90;
       button.Height = 30;
       button.FlatStyle = FlatStyle.Flat;
-      button.FlatAppearance.BorderColor = Color.FromArgb(217, 226, 239);
-      button.BackColor = primary ? Color.FromArgb(59, 113, 159) : Color.White;
-      button.ForeColor = primary ? Color.White : Color.FromArgb(36, 87, 126);
+      button.FlatAppearance.BorderColor = NativeDialogTheme.Line;
+      button.BackColor = primary ? NativeDialogTheme.Accent : Color.White;
+      button.ForeColor = primary ? Color.White : NativeDialogTheme.AccentDark;
       button.Font = new Font("Arial", 9F, FontStyle.Bold);
     }
 
