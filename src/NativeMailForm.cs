@@ -549,7 +549,7 @@ namespace ClearpostNative {
             messageTrashActionColumn.Name = "TrashAction";
             messageTrashActionColumn.ToolTipText = "Move this message to Trash";
             messageGrid.Columns.Add(messageTrashActionColumn);
-            messageGrid.CellPainting += new DataGridViewCellPaintingEventHandler(PaintLegacyMessageCell);
+            messageGrid.CellPainting += PaintLegacyMessageCell;
             messageGrid.CellClick += delegate(object sender, DataGridViewCellEventArgs e) {
                 // Header clicks arrive with a row index of -1, and row-header clicks with a column
                 // index of -1. Neither maps to a message.
@@ -648,8 +648,8 @@ namespace ClearpostNative {
             legacyMiniCalendar.Dock = DockStyle.Top;
             legacyMiniCalendar.Height = 192;
             legacyMiniCalendar.BackColor = Color.White;
-            legacyMiniCalendar.Paint += new PaintEventHandler(PaintLegacyCalendar);
-            legacyMiniCalendar.MouseClick += new MouseEventHandler(LegacyCalendarClick);
+            legacyMiniCalendar.Paint += PaintLegacyCalendar;
+            legacyMiniCalendar.MouseClick += LegacyCalendarClick;
             legacyMiniCalendar.MouseDoubleClick += delegate { OpenCalendarDayWindow(); };
             calendarPane.Controls.Add(legacyMiniCalendar);
             calendarList.Dock = DockStyle.Fill;
@@ -981,28 +981,28 @@ namespace ClearpostNative {
                 } catch { }
                 try {
                     // The message list gets half the height, between 230 and 430 px.
-                    int metadataHeight = Math.Min(430, Math.Max(230, messageSplit.Height / 2));
-                    messageSplit.SplitterDistance = metadataHeight;
+                    int messageListHeight = Math.Min(430, Math.Max(230, messageSplit.Height / 2));
+                    messageSplit.SplitterDistance = messageListHeight;
                 } catch { }
                 return;
             }
             // Folders are held at 216 px. The cap that leaves 680 px for the right side is
             // overridden by the 216 floor, so the result is always 216.
             if (outerSplit.Width > 950) {
-                int foldersOuter = 216;
-                int wantMessageBelow = outerSplit.Width - 680 - outerSplit.SplitterWidth;
-                if (foldersOuter > wantMessageBelow) foldersOuter = wantMessageBelow;
-                if (foldersOuter < 216) foldersOuter = 216;
-                try { outerSplit.SplitterDistance = foldersOuter; } catch { }
+                int folderWidth = 216;
+                int maxFolderWidth = outerSplit.Width - 680 - outerSplit.SplitterWidth;
+                if (folderWidth > maxFolderWidth) folderWidth = maxFolderWidth;
+                if (folderWidth < 216) folderWidth = 216;
+                try { outerSplit.SplitterDistance = folderWidth; } catch { }
             }
             if (messageSplit.Width > 700) {
                 // The list is 360 px wide, reduced so the reader keeps 320 px, but never below
                 // 280. For example, a width of 800 gives a max of 474, so 360 is used.
-                int metadataWidth = 360;
+                int messageListWidth = 360;
                 int maxWidth = messageSplit.Width - 320 - messageSplit.SplitterWidth;
-                if (metadataWidth > maxWidth) metadataWidth = maxWidth;
-                if (metadataWidth < 280) metadataWidth = 280;
-                try { messageSplit.SplitterDistance = metadataWidth; } catch { }
+                if (messageListWidth > maxWidth) messageListWidth = maxWidth;
+                if (messageListWidth < 280) messageListWidth = 280;
+                try { messageSplit.SplitterDistance = messageListWidth; } catch { }
             }
             if (rightSplit.Width > 900) {
                 // The calendar targets 330 px, may not drop below 300, and mail keeps at least
@@ -1341,7 +1341,7 @@ namespace ClearpostNative {
             // In compact mode, cards split the width into two columns with an 8 px gap, or one
             // when there is a single account. Every card is at least 220 px.
             int cardWidth = compactLayoutActive
-                ? Math.Max(220, (accountSwitcher.ClientSize.Width - ((2 - 1) * 8)) / Math.Min(2, cardCount))
+                ? Math.Max(220, (accountSwitcher.ClientSize.Width - 8) / Math.Min(2, cardCount))
                 : Math.Max(220, accountSwitcher.ClientSize.Width - 4);
             foreach (NativeAccount account in loadedAccounts) {
                 Button card = new Button();
