@@ -585,9 +585,7 @@ namespace ClearpostNative
             {
                 string partHeaders = HeaderOnly(part);
                 if (partHeaders.Length == 0) continue;
-                string lower = partHeaders.ToLowerInvariant();
-                bool attachmentLike = IsAttachmentLikePart(partHeaders);
-                if (!attachmentLike) continue;
+                if (!IsAttachmentLikePart(partHeaders)) continue;
                 string name = MimeParameter(partHeaders, "filename");
                 if (string.IsNullOrWhiteSpace(name)) name = MimeParameter(partHeaders, "name");
                 if (string.IsNullOrWhiteSpace(name)) name = "attachment.bin";
